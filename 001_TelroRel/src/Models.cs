@@ -124,6 +124,12 @@ namespace TelroRel
         public Color swipecolor1c { get; set; }
         public Color swipecolor2c { get; set; }
         public Color swipecolor3c { get; set; }
+
+        // Pickers show their items through ToString.
+        public override string ToString()
+        {
+            return caption;
+        }
     }
 
     /// <summary>

@@ -2,9 +2,7 @@ using System;
 using Android.App;
 using Android.Content;
 using Android.Content.PM;
-using Android.Nfc;
 using Android.OS;
-using Android.Provider;
 using Android.Util;
 using Firebase;
 using Plugin.Badge;
@@ -24,7 +22,7 @@ namespace TelroRel.Droid
     /// Rotation and screen size changes do not recreate the activity, so OnCreate and the Forms app
     /// are not rebuilt.
     /// </summary>
-    [Activity(Label = "TelroRel", Theme = "@style/MainTheme", ConfigurationChanges = ConfigChanges.ScreenSize | ConfigChanges.Orientation, Exported = true)]
+    [Activity(Label = "TelroRel", Theme = "@style/MainTheme", MainLauncher = true, ConfigurationChanges = ConfigChanges.ScreenSize | ConfigChanges.Orientation, Exported = true)]
     public class MainActivity : FormsAppCompatActivity
     {
         /// <summary>

@@ -1,0 +1,156 @@
+using System;
+using System.Collections.Generic;
+using System.Diagnostics;
+using System.IO;
+using System.Linq;
+using System.Net;
+using System.Net.Sockets;
+using System.Text;
+using System.Threading;
+using Xunit;
+
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace TelroRel.Tests
+{
+    /// <summary>
+    /// The server stand-in on 127.0.0.1 with a copy of its data, and the device program pointed at it,
+    /// each in its own process and folder, as start.sh starts them.
+    /// </summary>
+    public sealed class Phone : IDisposable
+    {
+        static readonly string Root = FindRoot();
+        static readonly string Configuration = new DirectoryInfo(AppContext.BaseDirectory).Parent.Name;
+        public readonly string ServerData, PhoneData;
+        readonly Process server, phone;
+        readonly StringBuilder output = new StringBuilder();
+        string screen = "";
+        int seen;
+
+        public Phone(string phoneArgs = "", Action<string> serverData = null, string urlPath = "")
+        {
+            string dir = Directory.CreateTempSubdirectory("telrorel").FullName;
+            ServerData = Path.Combine(dir, "server");
+            PhoneData = Path.Combine(dir, "phone");
+            Copy(Path.Combine(Root, "stubs/Server/data"), ServerData);
+            serverData?.Invoke(ServerData);
+            var listener = new TcpListener(IPAddress.Loopback, 0);
+            listener.Start();
+            int port = ((IPEndPoint)listener.LocalEndpoint).Port;
+            listener.Stop();
+            server = Run("stubs/Server/Server.dll", "--urls http://127.0.0.1:" + port, ("TELROREL_DATA_DIR", ServerData));
+            server.OutputDataReceived += (s, e) => { };
+            server.ErrorDataReceived += (s, e) => { };
+            server.BeginOutputReadLine();
+            server.BeginErrorReadLine();
+            WaitUntil(() => { try { using (new TcpClient("127.0.0.1", port)) return true; } catch (SocketException) { return false; } }, 30, "server");
+            phone = Run("stubs/Android/Phone/Phone.dll", "--data " + PhoneData + " " + phoneArgs, ("TELROREL_URL", "http://127.0.0.1:" + port + "/" + urlPath));
+            var block = new StringBuilder();
+            phone.OutputDataReceived += (s, e) =>
+            {
+                if (e.Data == null) return;
+                lock (output)
+                {
+                    output.AppendLine(e.Data);
+                    if (e.Data.StartsWith("=== ") && e.Data != "=== Ende ===") block.Clear();
+                    block.AppendLine(e.Data);
+                    if (e.Data == "=== Ende ===") { screen = block.ToString(); seen++; }
+                }
+            };
+            phone.ErrorDataReceived += (s, e) => { lock (output) output.AppendLine(e.Data); };
+            phone.BeginOutputReadLine();
+            phone.BeginErrorReadLine();
+        }
+
+        static Process Run(string dll, string args, params (string, string)[] env)
+        {
+            string path = Path.Combine(Root, Path.GetDirectoryName(dll), "bin", Configuration, "net10.0", Path.GetFileName(dll));
+            var info = new ProcessStartInfo("dotnet", path + " " + args)
+            {
+                RedirectStandardInput = true, RedirectStandardOutput = true, RedirectStandardError = true,
+                WorkingDirectory = Root, StandardOutputEncoding = Encoding.UTF8
+            };
+            foreach (var (key, value) in env) info.Environment[key] = value;
+            return Process.Start(info);
+        }
+
+        /// <summary>All the device printed so far (screens, notifications, started activities).</summary>
+        public string Output { get { lock (output) return output.ToString(); } }
+
+        public string Screen { get { lock (output) return screen; } }
+
+        public void Send(string command)
+        {
+            lock (output) seen = 0;
+            phone.StandardInput.WriteLine(command);
+            phone.StandardInput.Flush();
+        }
+
+        /// <summary>Waits for a screen that contains every text, and returns it.</summary>
+        public string WaitFor(params string[] texts)
+        {
+            WaitUntil(() => texts.All(Screen.Contains), 30, "screen with '" + string.Join("', '", texts) + "'");
+            return Screen;
+        }
+
+        /// <summary>Waits for the device to print this text anywhere (notification, activity, ...).</summary>
+        public void WaitForOutput(string text)
+        {
+            WaitUntil(() => Output.Contains(text), 30, "output '" + text + "'");
+        }
+
+        /// <summary>Sends a command and waits until the device has shown a screen after it.</summary>
+        public string Do(string command, params string[] texts)
+        {
+            Send(command);
+            WaitUntil(() => { lock (output) return seen > 0; }, 30, "screen after '" + command + "'");
+            return WaitFor(texts);
+        }
+
+        /// <summary>The number of the first screen line that contains text.</summary>
+        public string Nr(string text)
+        {
+            string line = Screen.Split('\n').First(l => l.Contains(text));
+            return line.Trim().Split(' ')[0].Trim('[', ']');
+        }
+
+        public string Login(string user = "anna", string password = "geheim")
+        {
+            WaitFor("Anmelden");
+            Send("type " + Nr("Benutzer") + " " + user);
+            Send("type " + Nr("Passwort") + " " + password);
+            return Do("tap Anmelden");
+        }
+
+        void WaitUntil(Func<bool> condition, int seconds, string what)
+        {
+            var until = DateTime.Now.AddSeconds(seconds);
+            while (!condition())
+            {
+                if (DateTime.Now > until)
+                    throw new TimeoutException("No " + what + " within " + seconds + " s. Screen:\n" + Screen + "\nOutput:\n" + Output.Substring(Math.Max(0, Output.Length - 3000)));
+                Thread.Sleep(50);
+            }
+        }
+
+        static void Copy(string from, string to)
+        {
+            Directory.CreateDirectory(to);
+            foreach (var file in Directory.GetFiles(from)) File.Copy(file, Path.Combine(to, Path.GetFileName(file)));
+            foreach (var sub in Directory.GetDirectories(from)) Copy(sub, Path.Combine(to, Path.GetFileName(sub)));
+        }
+
+        static string FindRoot()
+        {
+            var dir = new DirectoryInfo(AppContext.BaseDirectory);
+            while (!File.Exists(Path.Combine(dir.FullName, "TelroRel.slnx"))) dir = dir.Parent;
+            return dir.FullName;
+        }
+
+        public void Dispose()
+        {
+            foreach (var process in new[] { phone, server })
+                if (!process.HasExited) process.Kill(true);
+        }
+    }
+}
