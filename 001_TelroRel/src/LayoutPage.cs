@@ -1373,6 +1373,7 @@ public class LayoutPage
             this.chatItems.RemoveAt(this.chatInsert - 1);
         }
         this.chatBtn.IsEnabled = true;
+        this.chatInsert = 0;
 
 		this.chatPos = start;
 
@@ -1711,6 +1712,7 @@ public class LayoutPage
 						}
 
 						var liste = this.ListViewBuildList(result);
+						this.chatItems = new List<ChatItem>();
 						string vor = "";
 						for (int i = this.chatPos; i < liste.Count; i++)
 						{
