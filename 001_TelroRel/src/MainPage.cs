@@ -217,7 +217,7 @@ namespace TelroRel
                         // A plain "autotab" keeps accounts without module "E"; "autotabX" keeps
                         // accounts whose modules contain "X"; accounts with no module list are
                         // always kept.
-                        if (string.IsNullOrEmpty(account.modules) || (pageitm.type.Length==7 && !account.modules.Contains("E")) || account.modules.Contains(pageitm.type.Substring(7)))
+                        if (string.IsNullOrEmpty(account.modules) || (pageitm.type.Length==7 && !account.modules.Contains("E")) || (pageitm.type.Length > 7 && account.modules.Contains(pageitm.type.Substring(7))))
                             accounts.Add(Convert.ToInt32(account.id), account.caption);
                     }
                     if (accounts.Count==0)
