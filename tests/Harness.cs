@@ -22,6 +22,7 @@ namespace TelroRel.Tests
         static readonly string Root = FindRoot();
         static readonly string Configuration = new DirectoryInfo(AppContext.BaseDirectory).Parent.Name;
         public readonly string ServerData, PhoneData;
+        readonly string dir;
         readonly Process server, phone;
         readonly StringBuilder output = new StringBuilder();
         string screen = "";
@@ -29,7 +30,7 @@ namespace TelroRel.Tests
 
         public Phone(string phoneArgs = "", Action<string> serverData = null, string urlPath = "")
         {
-            string dir = Directory.CreateTempSubdirectory("telrorel").FullName;
+            dir = Directory.CreateTempSubdirectory("telrorel").FullName;
             ServerData = Path.Combine(dir, "server");
             PhoneData = Path.Combine(dir, "phone");
             Copy(Path.Combine(Root, "stubs/Server/data"), ServerData);
@@ -99,6 +100,12 @@ namespace TelroRel.Tests
             WaitUntil(() => Output.Contains(text), 30, "output '" + text + "'");
         }
 
+        /// <summary>Waits until the file exists and contains the text (what a server or the app stored).</summary>
+        public void WaitUntilFile(string path, string text)
+        {
+            WaitUntil(() => File.Exists(path) && File.ReadAllText(path).Contains(text), 30, path + " with '" + text + "'");
+        }
+
         /// <summary>Sends a command and waits until the device has shown a screen after it.</summary>
         public string Do(string command, params string[] texts)
         {
@@ -107,22 +114,49 @@ namespace TelroRel.Tests
             return WaitFor(texts);
         }
 
-        /// <summary>The number of the first screen line that contains text.</summary>
-        public string Nr(string text)
-        {
-            string line = Screen.Split('\n').First(l => l.Contains(text));
-            return line.Trim().Split(' ')[0].Trim('[', ']');
-        }
-
-        public string Login(string user = "anna", string password = "geheim")
+        public string Login(string user = "anna", string password = "anna123")
         {
             WaitFor("Anmelden");
-            Send("type " + Nr("Benutzer") + " " + user);
-            Send("type " + Nr("Passwort") + " " + password);
+            Send("type Benutzer " + user);
+            Send("type Passwort " + password);
             return Do("tap Anmelden");
         }
 
-        void WaitUntil(Func<bool> condition, int seconds, string what)
+        /// <summary>A phone on which the user (password user + "123") has logged in and sees the start page.</summary>
+        public static Phone LoggedIn(string user = "anna", string phoneArgs = "", Action<string> serverData = null)
+        {
+            var p = new Phone(phoneArgs, serverData);
+            p.Login(user, user + "123");
+            p.WaitFor("=== Hallo ", "Knopf: Abmelden");
+            return p;
+        }
+
+        /// <summary>Opens the menu and taps the first entry whose line contains the text.</summary>
+        public string Menu(string entry, params string[] texts)
+        {
+            Do("menu", "--- Menü ---");
+            return Do("tap " + entry, texts);
+        }
+
+        /// <summary>Replaces a text in a file of a data folder (e.g. as serverData, or with ServerData during a test).</summary>
+        public static Action<string> Change(string name, string from, string to) => dir =>
+        {
+            string file = Path.Combine(dir, name), text = File.ReadAllText(file);
+            if (!text.Contains(from)) throw new ArgumentException(from + " not in " + name);
+            File.WriteAllText(file, text.Replace(from, to));
+        };
+
+        public string ServerFile(string name) => File.ReadAllText(Path.Combine(ServerData, name));
+
+        public string PhoneFile(string name) => File.ReadAllText(Path.Combine(PhoneData, name));
+
+        public void StopServer()
+        {
+            server.Kill(true);
+            server.WaitForExit();
+        }
+
+        public void WaitUntil(Func<bool> condition, int seconds = 30, string what = "condition")
         {
             var until = DateTime.Now.AddSeconds(seconds);
             while (!condition())
@@ -150,7 +184,11 @@ namespace TelroRel.Tests
         public void Dispose()
         {
             foreach (var process in new[] { phone, server })
+            {
                 if (!process.HasExited) process.Kill(true);
+                process.WaitForExit();
+            }
+            Directory.Delete(dir, true);
         }
     }
 }
