@@ -159,12 +159,19 @@ namespace TelroRel.Tests
         public void WaitUntil(Func<bool> condition, int seconds = 30, string what = "condition")
         {
             var until = DateTime.Now.AddSeconds(seconds);
-            while (!condition())
+            // A file read while the server rewrites it counts as not yet there.
+            while (!Try(condition))
             {
                 if (DateTime.Now > until)
                     throw new TimeoutException("No " + what + " within " + seconds + " s. Screen:\n" + Screen + "\nOutput:\n" + Output.Substring(Math.Max(0, Output.Length - 3000)));
                 Thread.Sleep(50);
             }
+        }
+
+        static bool Try(Func<bool> condition)
+        {
+            try { return condition(); }
+            catch (Exception e) when (e is IOException || e is IndexOutOfRangeException) { return false; }
         }
 
         static void Copy(string from, string to)
