@@ -92,6 +92,9 @@ namespace TelroRel.Tests
             p.Do("tap Symbolleiste: Hilfe", "=== Hilfe ===", "Wählen Sie eine Seite im Menü.");
             Assert.DoesNotContain("zurück möglich", p.Screen);
             p.Menu("Dokumente", "Knopf: Webseite");
+            p.Send("tap Info-PDF öffnen");
+            p.WaitForOutput("*** Anzeige: file://" + p.PhoneData + "/sdcard/Download/Dateien/info.pdf (application/pdf)");
+            p.WaitFor("[1] Knopf: Info-PDF öffnen");
             p.Send("tap PDF im Browser");
             p.WaitForOutput("/?action=datei&file=info.pdf&token=" + p.PhoneFile("files/token.txt"));
             p.Do("tap Webseite", "=== Webseite ===", "/?action=kontaktinfo", "zurück möglich");

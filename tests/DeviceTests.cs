@@ -113,6 +113,21 @@ namespace TelroRel.Tests
         }
 
         [Fact]
+        public void A22_LoggedInStartSendsPositionAndMapShowsIt()
+        {
+            // anna logged in at an earlier start: the phone keeps the token the server knows.
+            using var p = new Phone("--position 51.34,12.37", dir =>
+            {
+                Phone.Change("users.json", "\"opt_mail\":\"\"},\"tokens\":[]", "\"opt_mail\":\"\"},\"tokens\":[\"t1\"]")(dir);
+                Directory.CreateDirectory(Path.Combine(dir, "../phone/files"));
+                File.WriteAllText(Path.Combine(dir, "../phone/files/token.txt"), "t1");
+            });
+            p.WaitFor("=== Hallo Anna Maier ===", "Text: Ihr Standort ist bekannt.");
+            p.WaitUntil(() => p.ServerFile("users.json").Split('\n')[1].Contains("\"geopos\":\"51.34,12.37\""));
+            p.Menu("Karte", "Mein Standort");
+        }
+
+        [Fact]
         public void DownloadPathFallsBackToAppFolderWithoutSdCard()
         {
             using var p = Phone.LoggedIn(phoneArgs: "--sdcard unmounted");

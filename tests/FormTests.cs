@@ -22,6 +22,7 @@ namespace TelroRel.Tests
             Assert.Contains("{\"quelle\":\"app\",\"nummer\":\"neu\",\"name\":\"Eva\",\"email\":\"eva@x.de\",\"anzahl\":\"3\",\"datum\":\"01.02.2025\",\"anrede\":\"Herr\","
                 + "\"rueckruf\":\"1\",\"kontakt\":\"3\",\"bewertung\":\"4\",\"nachricht\":\"Hallo\",", p.ServerFile("formulare.json"));
             p.Do("tap OK", "Knopf: Zum Start");
+            p.Do("tap Zum Start", "=== Hallo Anna Maier ===");
             p.Menu("Einstellungen", "Zusammenfassung per E-Mail [aus]");
             p.Send("tap Zusammenfassung");
             p.Do("tap Speichern", "Einstellungen gespeichert");
@@ -57,6 +58,20 @@ namespace TelroRel.Tests
             p.Do("tap Profil", "Chat-Bilder/bild1.jpg", "Knopf: Speichern");
             p.Do("tap Speichern", "Profil gespeichert");
             Assert.Equal(File.ReadAllBytes(Path.Combine(bilder, "bild1.jpg")), File.ReadAllBytes(Path.Combine(bilder, "profil1.jpg")));
+        }
+
+        [Fact]
+        public void A10_PickedPictureIsPostedAndCancelledPickKeepsPageUsable()
+        {
+            using var p = Phone.LoggedIn();
+            var foto = Path.Combine(p.ServerData, "bilder", "foto3.jpg");
+            p.Do("tap Hochladen", "Bildknopf:");
+            p.Do("tap Bild-Auswahl", "Lädt ...");
+            p.Do("pick", "[1] Knopf: Bild-Auswahl");
+            p.Do("tap Bild-Auswahl", "Lädt ...");
+            p.Do("pick " + foto, "Bild: (Datenstrom)", "Text: foto3.jpg");
+            p.Do("tap Bildknopf", "1 Datei(en) hochgeladen");
+            Assert.Equal(File.ReadAllBytes(foto), File.ReadAllBytes(Directory.GetFiles(Path.Combine(p.ServerData, "dateien"), "*_foto.jpg").Single()));
         }
 
         [Fact]
@@ -101,6 +116,10 @@ namespace TelroRel.Tests
             p.Do("tap Symbolleiste: Hilfe", "Web: Hilfe Wählen Sie eine Seite im Menü.", "Web: TelroRel Service", "Web: http://127.0.0.1:");
             p.Send("tap Link: https://www.telrorel.example/");
             p.WaitForOutput("*** Browser: https://www.telrorel.example/");
+            p.Send("tap Link: tel:");
+            p.WaitForOutput("*** Telefon: wählen +49341000000");
+            p.Send("tap Link: mailto:");
+            p.WaitForOutput("*** E-Mail: an info@telrorel.example");
         }
     }
 }

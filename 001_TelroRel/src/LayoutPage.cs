@@ -1936,8 +1936,9 @@ public class LayoutPage
 				return;
 		}
 
-		// An action on the selected item takes precedence over the control's own action.
-		var action = Replace(auswahl == null || string.IsNullOrEmpty(auswahl.action) ? ctl.action : auswahl.action);
+		// An action on the selected item takes precedence over the control's own action; the
+		// page's own selection, handed on to the next page, does not.
+		var action = Replace(auswahl == null || auswahl == this.Auswahl || string.IsNullOrEmpty(auswahl.action) ? ctl.action : auswahl.action);
 
 		// An empty action or "-" does nothing.
 		if (string.IsNullOrEmpty(action) || action == "-")

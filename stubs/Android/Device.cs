@@ -5,6 +5,7 @@ using System.IO;
 using System.Linq;
 using System.Reflection;
 using System.Threading;
+using System.Threading.Tasks;
 using System.Xml.Linq;
 using Android.App;
 using Android.Content;
@@ -100,6 +101,10 @@ public static class AndroidDevice
     /// <summary>Shows a line on the device's screen as it happens (notification, started activity...).</summary>
     public static Action<string> Show = Console.WriteLine;
     public static Activity Activity { get; private set; }
+    /// <summary>The device's position (--position), null when it knows none.</summary>
+    public static (double, double)? Position;
+    /// <summary>The device's file picker: returns the chosen file's path, or null when cancelled.</summary>
+    public static Func<Task<string>> Pick;
 
     /// <summary>Gives the app its folders (HOME = DIR/files, external storage DIR/sdcard) and reads the manifest; first thing at start.</summary>
     public static void Setup(string dataDir, bool sdCardMounted, bool allowPermissions)

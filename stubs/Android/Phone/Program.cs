@@ -38,6 +38,7 @@ static class Program
   push <json>           Push-Nachricht, z.B. {""title"":""Hallo"",""body"":""Text"",""badge"":""3""}
   scan <Text>           die Kamera liest einen Code
   camera <Datei>        die Kamera nimmt dieses Bild auf (ohne Datei: abbrechen)
+  pick <Datei>          diese Datei in der offenen Auswahl wählen (ohne Datei: abbrechen)
   quit                  beenden";
 
     static List<Item> items = new List<Item>(), shown = new List<Item>();
@@ -45,6 +46,7 @@ static class Program
     static string last;
     static int badge;
     static TaskCompletionSource<Stream> camera;
+    static TaskCompletionSource<string> pick;
 
     static void Main(string[] args)
     {
@@ -55,6 +57,14 @@ static class Program
             if (args[i] == "--data") data = args[i + 1];
             if (args[i] == "--sdcard") mounted = args[i + 1] != "unmounted";
             if (args[i] == "--permissions") allow = args[i + 1] != "nein";
+            if (args[i] == "--position")
+            {
+                var latlon = args[i + 1].Split(',');
+                if (latlon.Length == 2 && double.TryParse(latlon[0], NumberStyles.Float, CultureInfo.InvariantCulture, out var lat)
+                    && double.TryParse(latlon[1], NumberStyles.Float, CultureInfo.InvariantCulture, out var lon))
+                    AndroidDevice.Position = (lat, lon);
+                else Out("? Position als <Breite>,<Länge>, z.B. 51.34,12.37: " + args[i + 1]);
+            }
         }
         AndroidDevice.Setup(data, mounted, allow);
         try { CultureInfo.DefaultThreadCurrentCulture = CultureInfo.CurrentCulture = new CultureInfo("de-DE"); } catch (CultureNotFoundException) { }
@@ -67,6 +77,12 @@ static class Program
             camera = new TaskCompletionSource<Stream>();
             Out("*** Kamera offen (camera <Datei>)");
             return camera.Task;
+        };
+        AndroidDevice.Pick = () =>
+        {
+            pick = new TaskCompletionSource<string>();
+            Out("*** Auswahl offen (pick <Datei>)");
+            return pick.Task;
         };
         Looper.Idle += Screen;
         Looper.Post(AndroidDevice.Launch);
@@ -345,7 +361,8 @@ static class Program
             case "token": AndroidDevice.MessagingService().OnNewToken(arg); return;
             case "push": Push(arg); return;
             case "scan": Scan(arg); return;
-            case "camera": Camera(arg); return;
+            case "camera": Hand(ref camera, arg, "die Kamera", () => new MemoryStream(File.ReadAllBytes(arg))); return;
+            case "pick": Hand(ref pick, arg, "die Auswahl", () => arg); return;
             case "quit": AndroidDevice.Finish(); return;
             default: Out("? unbekannter Befehl (hilfe zeigt die Befehle)"); return;
         }
@@ -413,15 +430,16 @@ static class Program
         else Out("? kein Scanner offen");
     }
 
-    static void Camera(string file)
+    /// <summary>Answers the open camera or picker with the file (its result), or cancels it without a file.</summary>
+    static void Hand<T>(ref TaskCompletionSource<T> open, string file, string what, Func<T> result) where T : class
     {
-        var c = camera;
-        if (c == null) Out("? die Kamera ist nicht offen");
+        var c = open;
+        if (c == null) Out("? " + what + " ist nicht offen");
         else if (file != "" && !File.Exists(file)) Out("? Datei fehlt: " + file);
         else
         {
-            camera = null;
-            c.SetResult(file == "" ? null : new MemoryStream(File.ReadAllBytes(file)));
+            open = null;
+            c.SetResult(file == "" ? null : result());
         }
     }
 }
