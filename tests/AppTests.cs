@@ -1,4 +1,7 @@
 using System.IO;
+using System.Net;
+using System.Text;
+using System.Threading;
 using Xunit;
 
 namespace TelroRel.Tests
@@ -122,6 +125,31 @@ namespace TelroRel.Tests
         }
 
         [Fact]
+        public void ErrorWithoutActionFromLayoutKeepsStoredLayout()
+        {
+            using var p = Phone.LoggedIn();
+            p.StopServer();
+            using var service = new HttpListener { Prefixes = { "http://127.0.0.1:" + p.Port + "/" } };
+            service.Start();
+            new Thread(() =>
+            {
+                try
+                {
+                    while (true)
+                    {
+                        var c = service.GetContext();
+                        c.Response.OutputStream.Write(Encoding.UTF8.GetBytes("ERROR:Wartungsarbeiten"));
+                        c.Response.Close();
+                    }
+                }
+                catch (System.Exception) { }
+            }) { IsBackground = true }.Start();
+            p.Do("tap Knopf: Neu laden", "Wartungsarbeiten");
+            p.Do("tap OK", "Knopf: Zum Start");
+            Assert.StartsWith("{", p.PhoneFile("files/layout.txt"));
+        }
+
+        [Fact]
         public void ErrorWithActionFromListOrLayoutLogsOut()
         {
             using var p = Phone.LoggedIn();
@@ -136,6 +164,11 @@ namespace TelroRel.Tests
             p.Do("tap Knopf: Neu laden", "Bitte neu anmelden");
             p.Do("tap OK", "=== Anmeldung ===");
             Assert.Equal("", p.PhoneFile("files/token.txt"));
+            p.Login();
+            p.WaitFor("Knopf: Profil");
+            revoke();
+            p.Do("tap Profil", "Bitte neu anmelden");
+            p.Do("tap OK", "=== Anmeldung ===");
         }
 
         [Fact]

@@ -32,6 +32,13 @@ namespace TelroRel.Tests
         }
 
         [Fact]
+        public void BareChatShowsEveryMessageWithoutOlderButton()
+        {
+            using var p = Phone.LoggedIn(serverData: Phone.Change("layout.json", "\"type\":\"chat20\"", "\"type\":\"chat\""));
+            Assert.DoesNotContain("ältere laden", p.Menu("Chat", "Guten Morgen zusammen!", "Das Foto für dich"));
+        }
+
+        [Fact]
         public void ChatChunkWidensToFirstUnreadLoadsOlderAndRefreshesOnPush()
         {
             using var p = Phone.LoggedIn(serverData: Phone.Change("chat.json", "\"Ich komme um 10.\",\"bild\":\"\",\"typ\":\"\",\"konto\":\"\",\"gelesen\":[\"1\",", "\"Ich komme um 10.\",\"bild\":\"\",\"typ\":\"\",\"konto\":\"\",\"gelesen\":["));

@@ -11,6 +11,7 @@ namespace TelroRel.Tests
             using var p = new Phone();
             p.WaitFor("=== Anmeldung ===");
             p.WaitForOutput("*** Berechtigung erteilt: android.permission.WRITE_EXTERNAL_STORAGE");
+            p.WaitForOutput("*** Berechtigung erteilt: android.permission.READ_EXTERNAL_STORAGE");
             p.WaitForOutput("FIREBASE: app OK");
         }
 

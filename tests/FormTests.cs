@@ -72,6 +72,11 @@ namespace TelroRel.Tests
             p.Do("pick " + foto, "Bild: (Datenstrom)", "Text: foto3.jpg");
             p.Do("tap Bildknopf", "1 Datei(en) hochgeladen");
             Assert.Equal(File.ReadAllBytes(foto), File.ReadAllBytes(Directory.GetFiles(Path.Combine(p.ServerData, "dateien"), "*_foto.jpg").Single()));
+            p.Do("tap OK", "Knopf: Hochladen");
+            p.Do("tap Hochladen", "Knopf: Datei wählen");
+            p.Do("tap Datei wählen", "Lädt ...");
+            p.Do("pick " + Path.Combine(p.ServerData, "dateien", "info.pdf"), "Text: info.pdf");
+            p.Do("tap Bildknopf", "1 Datei(en) hochgeladen: 1_", "_file.pdf");
         }
 
         [Fact]

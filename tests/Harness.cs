@@ -22,6 +22,8 @@ namespace TelroRel.Tests
         static readonly string Root = FindRoot();
         static readonly string Configuration = new DirectoryInfo(AppContext.BaseDirectory).Parent.Name;
         public readonly string ServerData, PhoneData;
+        /// <summary>The port of the server stand-in, which the device calls.</summary>
+        public readonly int Port;
         readonly string dir;
         readonly Process server, phone;
         readonly StringBuilder output = new StringBuilder();
@@ -37,7 +39,7 @@ namespace TelroRel.Tests
             serverData?.Invoke(ServerData);
             var listener = new TcpListener(IPAddress.Loopback, 0);
             listener.Start();
-            int port = ((IPEndPoint)listener.LocalEndpoint).Port;
+            int port = Port = ((IPEndPoint)listener.LocalEndpoint).Port;
             listener.Stop();
             server = Run("stubs/Server/Server.dll", "--urls http://127.0.0.1:" + port, ("TELROREL_DATA_DIR", ServerData));
             server.OutputDataReceived += (s, e) => { };

@@ -40,8 +40,8 @@ namespace TelroRel.Tests
         [Fact]
         public void A14_TabAndAutotabPages()
         {
-            using var p = Phone.LoggedIn();
-            p.Menu("Übersicht", "Reiter: News (2) [gewählt]", "Wartung am Samstag");
+            using var p = Phone.LoggedIn(serverData: Phone.Change("layout.json", "\"refreshaufgaben\"}]", "\"refreshaufgaben\"},{\"caption\":\"Archiv\",\"action\":\"archiv\"}]"));
+            Assert.DoesNotContain("Reiter: Archiv", p.Menu("Übersicht", "Reiter: News (2) [gewählt]", "Wartung am Samstag"));
             p.Do("tap Reiter: Aufgaben", "Reiter: Aufgaben (2) [gewählt]", "Rezept abholen");
             var s = p.Menu("Konten {", "Reiter: Praxis Nord (1) [gewählt]", "Konto Nr. 7", "Neue Sprechzeiten");
             Assert.DoesNotContain("Reiter: Labor", s);

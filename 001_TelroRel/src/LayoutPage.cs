@@ -111,6 +111,17 @@ public class LayoutPage
 
 				Common.CallWebservice(Replace(this.PageItem.webservice), new Common.WebserviceDelegate(result =>
                 {
+                    // An error reply ("ERROR:msg|ACTION:x") is shown, the "error" page is built
+                    // as on a failed call, and the action is run.
+                    if (result.StartsWith("ERROR:"))
+                    {
+                        string action = result.Substring("ERROR:".Length);
+                        this.Page.DisplayAlert("Fehler", Common.Parse(ref action, "|ACTION:"), "OK");
+                        this.InitBuildControls(Common.GetPage("error"));
+                        if (action != "")
+                            this.ExecuteAction(new ControlItem { action = action }, null);
+                        return;
+                    }
                     // An empty reply is treated as no values, so the page still builds with its
                     // static controls.
                     Dictionary<string, string> values = result == "" ? new Dictionary<string, string>() : JsonConvert.DeserializeObject<Dictionary<string, string>>(result);
@@ -1156,7 +1167,7 @@ public class LayoutPage
 											break;
 										}
 									}
-                                    this.chatBtn.IsEnabled = false;
+                                    this.chatBtn?.IsEnabled = false;
 
                                     // On iOS the list always starts at the first unread message,
                                     // and that message is then shown at position 0.
@@ -1186,10 +1197,10 @@ public class LayoutPage
 									{
 										this.ChatAddRow(this.chatDaten[i], ref vor);
 									}
-                                    this.chatBtn.IsVisible = this.chatPos > 0;
-									this.chatBtn.Text = "ältere laden (" + this.chatPos + ")";
+                                    this.chatBtn?.IsVisible = this.chatPos > 0;
+									this.chatBtn?.Text = "ältere laden (" + this.chatPos + ")";
 									this.chat.ItemsSource = this.chatItems;
-									this.chatBtn.IsEnabled = true;
+									this.chatBtn?.IsEnabled = true;
 
 									if (scrollPos == -1)
 										this.ScrollToListViewEnd();
@@ -2010,7 +2021,8 @@ public class LayoutPage
 				itm.filename = result.FileName;
 				itm.stream = await result.OpenReadAsync();
 				// The picked file is copied in 16 KB blocks into memory and posted as Base64 under
-				// "foto", whatever kind of file was chosen.
+				// "video" or "file" for a buttonvideo or buttonfile control, else under "foto".
+				var key = ctl.type == "buttonvideo" || ctl.type == "buttonfile" ? ctl.type.Substring("button".Length) : "foto";
 				byte[] buffer = new byte[16 * 1024];
 				int read;
 				MemoryStream ms = new MemoryStream();
@@ -2018,9 +2030,10 @@ public class LayoutPage
 				{
 					ms.Write(buffer, 0, read);
 				}
-				(postFields["foto"] as Entry).Text = Convert.ToBase64String(ms.ToArray());
-				if (postFields.ContainsKey("fotoname") && postFields["fotoname"] is Entry)
-					(postFields["fotoname"] as Entry).Text = itm.filename;
+				itm.stream.Dispose();
+				(postFields[key] as Entry).Text = Convert.ToBase64String(ms.ToArray());
+				if (postFields.ContainsKey(key + "name") && postFields[key + "name"] is Entry)
+					(postFields[key + "name"] as Entry).Text = itm.filename;
 				// The stream is rewound so the preview reads it from the start.
 				ms.Position = 0;
 				if (action == "#bildauswahl")
@@ -2057,10 +2070,12 @@ public class LayoutPage
 					{
 						ms.Write(buffer, 0, read);
 					}
+					mfsr.Dispose();
 					(postFields["foto"] as Entry).Text = Convert.ToBase64String(ms.ToArray());
 					ms.Position = 0;
 					this.fotoimage.Source = ImageSource.FromStream(() => ms);
 				}
+				imgpicked.Dispose();
 			}
 			this.ShowWaiting(false);
 		}
@@ -2317,7 +2332,7 @@ public class LayoutPage
 					{
 						foreach (var itm in daten)
 						{
-							if (itm.icon.StartsWith("http"))
+							if (!string.IsNullOrEmpty(itm.icon) && itm.icon.StartsWith("http"))
 							{
 								itm.icon = GetImageFile(itm.icon, "Icons");
 							}

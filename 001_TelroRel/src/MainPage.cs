@@ -277,11 +277,13 @@ namespace TelroRel
                     //interne Seite im TabbedPage anzeigen
                     TabbedPage tabPage = CreateTabbedPage(item.caption);
                     // Each control of a "tab" item names another layout page that is built as its
-                    // own tab; the badge key is that page name.
+                    // own tab; the badge key is that page name. A page that can't be built gets no tab.
                     foreach (ControlItem control in item.controls)
                     {
                         PageItem item2 = Common.GetPage(control.action);
                         Page page2 = CreatePage(item2, mainPage, parentPage, auswahl);
+                        if (page2 == null)
+                            continue;
                         page2.Title = control.caption;
                         if (Common.iOS)
                             page2.IconImageSource = string.IsNullOrEmpty(item2.icon) ? "settings25.png" : (FileImageSource)item2.icon;

@@ -75,8 +75,7 @@ namespace TelroRel
             Common.CallWebservice("menu&pushtoken=" + token, (string result) =>
                 {
                     // Format "ERROR:message|ACTION:x". Any non-empty action logs the user out and
-                    // reloads the layout. Without an action, the error text itself is stored and
-                    // parsed as layout.
+                    // reloads the layout. Without an action, the cached layout is kept and shown.
                     if (result.StartsWith("ERROR:"))
                     {
                         string fehler=result.Substring(6);
@@ -95,6 +94,9 @@ namespace TelroRel
                             mainPage.RefreshLayout();
                             return;
                         }
+                        result = Common.Read("layout.txt");
+                        if (result == "")
+                            return;
                     }
                     Common.Write("layout.txt", result);
                     BuildMainMenu(mainPage, result, true);
@@ -219,6 +221,9 @@ namespace TelroRel
         {
             Common.CallWebservice("refreshbadges", (string result) =>
             {
+                // An error reply holds no badges; the shown ones stay.
+                if (result.StartsWith("ERROR:"))
+                    return;
                 badges = JsonConvert.DeserializeObject<Dictionary<string, string>>(result);
                 foreach (MenuItem item in menu)
                     item.badge = GetBadge(item.action);

@@ -84,21 +84,26 @@ namespace TelroRel.Droid
         private void CheckAppPermissions()
         {
             // Runtime permissions exist from API 23 on; earlier versions grant them at install.
+            // The missing ones are asked in one request, as a second request while one is open is
+            // cancelled.
             if ((int)Build.VERSION.SdkInt >= 23)
             {
+                var missing = new System.Collections.Generic.List<string>();
                 if (ContextCompat.CheckSelfPermission(this, Android.Manifest.Permission.WriteExternalStorage) != Android.Content.PM.Permission.Granted)
                 {
-                    ActivityCompat.RequestPermissions(this, new String[] { Android.Manifest.Permission.WriteExternalStorage }, 0);
+                    missing.Add(Android.Manifest.Permission.WriteExternalStorage);
                 }
                 if (ContextCompat.CheckSelfPermission(this, Android.Manifest.Permission.ReadExternalStorage) != Android.Content.PM.Permission.Granted)
                 {
-                    ActivityCompat.RequestPermissions(this, new String[] { Android.Manifest.Permission.ReadExternalStorage }, 0);
+                    missing.Add(Android.Manifest.Permission.ReadExternalStorage);
                 }
                 if (ContextCompat.CheckSelfPermission(this, Android.Manifest.Permission.WriteSettings) != Permission.Granted)
                 {
-                    ActivityCompat.RequestPermissions(this, new string[] { Android.Manifest.Permission.WriteSettings }, 0);
+                    missing.Add(Android.Manifest.Permission.WriteSettings);
 
                 }
+                if (missing.Count > 0)
+                    ActivityCompat.RequestPermissions(this, missing.ToArray(), 0);
 
             }
             else

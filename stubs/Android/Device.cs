@@ -159,9 +159,19 @@ public static class AndroidDevice
         Looper.Quit();
     }
 
-    /// <summary>The user answers the permission dialog: allowed (unless --permissions nein) when the manifest declares it.</summary>
+    static bool asking;
+
+    /// <summary>The user answers the permission dialog: allowed (unless --permissions nein) when the manifest declares it.
+    /// As on Android, a request while another is still open is cancelled at once (empty result).</summary>
     public static void RequestPermissions(Activity activity, string[] permissions, int requestCode)
     {
+        if (asking)
+        {
+            Show("*** Berechtigung abgebrochen: " + string.Join(", ", permissions));
+            Looper.Post(() => activity.OnRequestPermissionsResult(requestCode, new string[0], new Permission[0]));
+            return;
+        }
+        asking = true;
         var results = permissions.Select(p =>
         {
             bool ok = AllowPermissions && Declared.Contains(p);
@@ -170,7 +180,7 @@ public static class AndroidDevice
             return ok ? Permission.Granted : Permission.Denied;
         }).ToArray();
         File.WriteAllLines(GrantsFile, Granted);
-        Looper.Post(() => activity.OnRequestPermissionsResult(requestCode, permissions, results));
+        Looper.Post(() => { asking = false; activity.OnRequestPermissionsResult(requestCode, permissions, results); });
     }
 
     public static void Notify(int id, Notification n)

@@ -33,10 +33,11 @@ namespace Plugin.Media.Abstractions
 {
     public class StoreCameraMediaOptions { }
 
-    public class MediaFile
+    public class MediaFile : IDisposable
     {
         private readonly Stream stream;
         public MediaFile(Stream stream) => this.stream = stream;
         public Stream GetStream() => stream;
+        public void Dispose() => stream.Dispose();
     }
 }
