@@ -98,7 +98,8 @@ namespace TelroRel
                         if (result == "")
                             return;
                     }
-                    Common.Write("layout.txt", result);
+                    else
+                        Common.Write("layout.txt", result);
                     BuildMainMenu(mainPage, result, true);
                 },
                 (string result) =>
