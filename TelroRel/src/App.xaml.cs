@@ -43,12 +43,12 @@ namespace TelroRel
         {
             if (Common.iOS)
             {
-                bool altisDark = Application.Current.RequestedTheme == OSAppTheme.Dark;
+                bool dark = Application.Current.RequestedTheme == OSAppTheme.Dark;
                
                 // Only a theme change since the last check leads to a redraw. If the theme is
                 // unchanged, colors and layout stay as they are.
-                if (isDark == altisDark ) return;
-                isDark = altisDark;
+                if (isDark == dark ) return;
+                isDark = dark;
                 
                 // Colors are reset before the layout is redrawn. masterMainPage must be set by
                 // this point.

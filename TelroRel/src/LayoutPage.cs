@@ -109,7 +109,7 @@ public class LayoutPage
 
 				(Page as ContentPage).Content = stackLayout;
 
-				Common.CallWebservice(Replace(this.PageItem.webservice), new Common.WebserviceDelegate(result =>
+				Common.CallWebservice(Replace(this.PageItem.webservice), result =>
                 {
                     // An error reply ("ERROR:msg|ACTION:x") is shown, the "error" page is built
                     // as on a failed call, and the action is run.
@@ -146,14 +146,14 @@ public class LayoutPage
                     if (values.ContainsKey("status")) this.Auswahl.status = values["status"];
 
 					this.InitBuildControls(this.PageItem, values);
-				}), new Common.WebserviceDelegate(result =>
+				}, result =>
 				{
 					this.Page.DisplayAlert("Fehler", result, "OK");
 					var page = Common.GetPage("error");
 					// If the webservice fails, the page shows the "error" page layout instead of
 					// staying on the spinner.
 					this.InitBuildControls(page);
-				}), true, false);
+				}, true, false);
             }
 			else if (this.PageItem.name == "config")
 			{
@@ -438,10 +438,10 @@ public class LayoutPage
 					}
 					else if (ctl.type == "waiting")
 					{
-						var wai_ai = new ActivityIndicator();
-						wai_ai.IsVisible = true;
-						wai_ai.IsRunning = true;
-						this.stackLayout.Children.Add(wai_ai);
+						var indicator = new ActivityIndicator();
+						indicator.IsVisible = true;
+						indicator.IsRunning = true;
+						this.stackLayout.Children.Add(indicator);
 						// A "waiting" control fires its action as soon as it is built.
 						this.ButtonClick(ctl);
 					}
@@ -613,11 +613,11 @@ public class LayoutPage
                                 // every control built before the reply.
                                 this.stackLayout.Children.Add(map);
                                 this.ShowWaiting(false);
-                            }, new Common.WebserviceDelegate(result =>
+                            }, result =>
 							{
 								this.Page.DisplayAlert("Fehler", result, "OK");
 								this.ShowWaiting(false);
-							}));
+							});
 						}
 
 					}
@@ -1340,12 +1340,12 @@ public class LayoutPage
 		}
 		else if (sel.Contains("weiterleiten"))
 		{
-            var ignore_link = new ListItem();
+            var auswahl = new ListItem();
 			if (hasBild && !sel.Contains("ohne"))
 			{
                 // 6 is the length of "#BILD:". A picture message has the form "#BILD:name|text",
                 // so extra5 gets the picture name and extra4 gets the text after "|".
-                ignore_link.extra5 = chatText.Substring(6, chatText.IndexOf('|') - 6);
+                auswahl.extra5 = chatText.Substring(6, chatText.IndexOf('|') - 6);
 			}
 			if (hasBild)
 			{
@@ -1353,8 +1353,8 @@ public class LayoutPage
 			}
 
 			if(sel!="Bild weiterleiten")
-				ignore_link.extra4 = chatText;
-			this.OpenPage("messagessend", ignore_link);
+				auswahl.extra4 = chatText;
+			this.OpenPage("messagessend", auswahl);
         }
 	}
 
@@ -2059,18 +2059,18 @@ public class LayoutPage
 			var imgpicked = await CrossMedia.Current.TakePhotoAsync(new Plugin.Media.Abstractions.StoreCameraMediaOptions { });
 			if (imgpicked != null)
 			{
-				var mfsr = imgpicked.GetStream();
+				var stream = imgpicked.GetStream();
 
-				if (mfsr != null)
+				if (stream != null)
 				{
 					byte[] buffer = new byte[16 * 1024];
 					int read;
 					MemoryStream ms = new MemoryStream();
-					while ((read = mfsr.Read(buffer, 0, buffer.Length)) > 0)
+					while ((read = stream.Read(buffer, 0, buffer.Length)) > 0)
 					{
 						ms.Write(buffer, 0, read);
 					}
-					mfsr.Dispose();
+					stream.Dispose();
 					(postFields["foto"] as Entry).Text = Convert.ToBase64String(ms.ToArray());
 					ms.Position = 0;
 					this.fotoimage.Source = ImageSource.FromStream(() => ms);
@@ -2171,11 +2171,11 @@ public class LayoutPage
 		{
 			var page = new ContentPage();
 			page.Title = string.IsNullOrEmpty(ctl.caption) ? (string.IsNullOrEmpty(auswahl.caption) ? "" : auswahl.caption) : ctl.caption;
-			var cock = new StackLayout();
+			var stack = new StackLayout();
 			var web = this.GetWebView();
 			web.Source = action;
-			cock.Children.Add(web);
-			page.Content = cock;
+			stack.Children.Add(web);
+			page.Content = stack;
 			await this.Page.Navigation.PushAsync(page);
 		}
 
@@ -2203,10 +2203,10 @@ public class LayoutPage
 
     private async void OpenPage(string pagename, ListItem auswahl)
 	{
-		var pageItem2 = Common.GetPage(pagename);
-		if (pageItem2 != null)
+		var pageItem = Common.GetPage(pagename);
+		if (pageItem != null)
 		{
-			Page nextPage = MainPage.CreatePage(pageItem2, this.MainPage, this, auswahl,null, this.AccountID);
+			Page nextPage = MainPage.CreatePage(pageItem, this.MainPage, this, auswahl,null, this.AccountID);
 			await this.Page.Navigation.PushAsync(nextPage);
 		}
 		else
@@ -2471,26 +2471,26 @@ public class LayoutPage
 		// "l" in link puts the bubble on the left in the other-sender color. Without it the bubble
 		// is on the right.
 		bool ungelesen = itm.link.Contains("l");
-		var FS = new FormattedString();
+		var fs = new FormattedString();
         if(!string.IsNullOrEmpty(itm.caption) && itm.caption.Length>10)
         {
-            FS.Spans.Add(this.AddSpan(itm.caption.Substring(10).Trim(), 14, ungelesen ? "" : "r", AppColors.ChatDate));
+            fs.Spans.Add(this.AddSpan(itm.caption.Substring(10).Trim(), 14, ungelesen ? "" : "r", AppColors.ChatDate));
         }
         if (itm.link.Contains("u"))
         {
-            FS.Spans.Add(this.AddSpan(" - NEUE NACHRICHT!", 16, "b", AppColors.ChatNewMark));
+            fs.Spans.Add(this.AddSpan(" - NEUE NACHRICHT!", 16, "b", AppColors.ChatNewMark));
         }
 
         if (!string.IsNullOrEmpty(text))
 		{
-			FS.Spans.Add(this.AddSpan("\n", 18));
+			fs.Spans.Add(this.AddSpan("\n", 18));
 			IList<StringSection> sections = this.ProcessString(text);
 			foreach (var section in sections)
 			{
-				FS.Spans.Add(this.AddSpan(section));
+				fs.Spans.Add(this.AddSpan(section));
 			}
 		}
-		this.AddFormatToChat(itm, FS, ungelesen ? "l" : "r");
+		this.AddFormatToChat(itm, fs, ungelesen ? "l" : "r");
 
         if (itm.controls != null && itm.controls.Count > 0)
         {
@@ -2613,20 +2613,20 @@ public class LayoutPage
 
 	private Span AddSpan(string text, int fontsize, string art = "", Color? color = null)
 	{
-		var span2 = new Span();
-		span2.Text = text;
-		span2.FontSize = fontsize;
-		Common.SetFont(span2);
+		var span = new Span();
+		span.Text = text;
+		span.FontSize = fontsize;
+		Common.SetFont(span);
 		if (art.Contains("b"))
-			span2.FontAttributes = FontAttributes.Bold;
+			span.FontAttributes = FontAttributes.Bold;
 		// "i" is checked after "b", so "bi" ends up italic only.
 		if (art.Contains("i"))
-			span2.FontAttributes = FontAttributes.Italic;
+			span.FontAttributes = FontAttributes.Italic;
 		if (color.HasValue)
-			span2.ForegroundColor = color.Value;
+			span.ForegroundColor = color.Value;
 		else
-			span2.ForegroundColor = AppColors.ChatText;
-		return span2;
+			span.ForegroundColor = AppColors.ChatText;
+		return span;
 	}
 
 	public IList<StringSection> ProcessString(string rawText)
@@ -2689,21 +2689,21 @@ public class LayoutPage
 
 	private Span AddSpan(StringSection section)
 	{
-		var span2 = new Span();
-		span2.Text = section.Text;
-		span2.FontSize = 18;
-		Common.SetFont(span2);
-		span2.ForegroundColor = AppColors.ChatText;
+		var span = new Span();
+		span.Text = section.Text;
+		span.FontSize = 18;
+		Common.SetFont(span);
+		span.ForegroundColor = AppColors.ChatText;
 		if (!string.IsNullOrEmpty(section.Link))
 		{
-			span2.GestureRecognizers.Add(new TapGestureRecognizer()
+			span.GestureRecognizers.Add(new TapGestureRecognizer()
 			{
 				Command = new Command<string>((url) => { Common.OpenUrl(url); }),
 				CommandParameter = section.Link
             });
-			span2.TextColor = AppColors.ChatLink;
+			span.TextColor = AppColors.ChatLink;
 		}
-		return span2;
+		return span;
 	}
 
     private Image GetImage(Uri uriPreview, Uri uriFull, string subpfad, string filename, long height, EventHandler handler = null)

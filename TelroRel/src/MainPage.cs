@@ -151,7 +151,6 @@ namespace TelroRel
             Common.Write("token.txt",App.token);
             // Clears every cached file except the token file, which has just been emptied.
             CacheLoeschen();
-            ITelroRel nativeio = DependencyService.Get<ITelroRel>();
             CrossBadge.Current.ClearBadge();
             RefreshLayout();
             ShowStart();
