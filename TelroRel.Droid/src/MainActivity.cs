@@ -86,7 +86,7 @@ namespace TelroRel.Droid
             // Runtime permissions exist from API 23 on; earlier versions grant them at install.
             // The missing ones are asked in one request, as a second request while one is open is
             // cancelled.
-            if ((int)Build.VERSION.SdkInt >= 23)
+            if (Build.VERSION.SdkInt >= BuildVersionCodes.M)
             {
                 var missing = new System.Collections.Generic.List<string>();
                 if (ContextCompat.CheckSelfPermission(this, Android.Manifest.Permission.WriteExternalStorage) != Android.Content.PM.Permission.Granted)

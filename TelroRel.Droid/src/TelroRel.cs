@@ -77,7 +77,7 @@ namespace TelroRel.Droid
             NotificationManager notificationManager = (NotificationManager)Application.Context.GetSystemService(Context.NotificationService);
             // Notification channels exist from API 26 on. Creating the "default" channel again
             // when it already exists does not reset the user's settings for it.
-            if ((int)Build.VERSION.SdkInt >= 26)
+            if (Build.VERSION.SdkInt >= BuildVersionCodes.O)
             {
                 Java.Lang.String name = new Java.Lang.String("Default");
                 NotificationChannel notificationChannel = new NotificationChannel(
@@ -204,7 +204,7 @@ namespace TelroRel.Droid
                 // Below API 24, file URIs may be passed to other apps. From 24 on, the
                 // FileProvider authority "<package>.fileprovider" has to match the provider
                 // declared in the manifest.
-                if ((int)Build.VERSION.SdkInt < 24)
+                if (Build.VERSION.SdkInt < BuildVersionCodes.N)
                 {
                     uri = Android.Net.Uri.FromFile(f);
                 }
@@ -250,12 +250,11 @@ namespace TelroRel.Droid
         /// </summary>
         public bool HasPermissionFilesystem()
         {
-            if ((int)Build.VERSION.SdkInt < 23) return true;
-            PackageManager pm_read = MainActivity.Instance.PackageManager;
-            PackageManager pm_write = MainActivity.Instance.PackageManager;
+            if (Build.VERSION.SdkInt < BuildVersionCodes.M) return true;
+            PackageManager pm = MainActivity.Instance.PackageManager;
 
-            if (pm_read.CheckPermission(Android.Manifest.Permission.ReadExternalStorage, MainActivity.Instance.PackageName) == Android.Content.PM.Permission.Granted
-                && pm_write.CheckPermission(Android.Manifest.Permission.WriteExternalStorage, MainActivity.Instance.PackageName) == Android.Content.PM.Permission.Granted)
+            if (pm.CheckPermission(Android.Manifest.Permission.ReadExternalStorage, MainActivity.Instance.PackageName) == Android.Content.PM.Permission.Granted
+                && pm.CheckPermission(Android.Manifest.Permission.WriteExternalStorage, MainActivity.Instance.PackageName) == Android.Content.PM.Permission.Granted)
             {
                 return true;
             }
@@ -285,7 +284,7 @@ namespace TelroRel.Droid
 
         public bool IsDarkMode()
         {
-            if ((int)Build.VERSION.SdkInt < 8) return false;
+            if (Build.VERSION.SdkInt < BuildVersionCodes.Froyo) return false;
             // Masking with NightMask leaves only the night bits, so the result follows the system
             // dark mode setting.
             UiMode currentNightMode = CrossCurrentActivity.Current.AppContext.Resources.Configuration.UiMode & UiMode.NightMask;

@@ -158,7 +158,7 @@ namespace Android.Content.Res
 namespace Android.OS
 {
     public class Bundle { }
-    public enum BuildVersionCodes { Q = 29 }
+    public enum BuildVersionCodes { Froyo = 8, M = 23, N = 24, O = 26, Q = 29 }
     public static class Build { public static class VERSION { public static BuildVersionCodes SdkInt => BuildVersionCodes.Q; } }
 
     public static class Environment
