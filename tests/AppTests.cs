@@ -9,7 +9,7 @@ namespace TelroRel.Tests
     public class AppTests
     {
         [Fact]
-        public void A1_StartBuildsMenuAndColoursAndShowsLoginPage()
+        public void StartBuildsMenuAndColoursAndShowsLoginPage()
         {
             using var p = new Phone();
             p.WaitFor("=== Anmeldung ===", "Eingabe (Benutzer)");
@@ -19,7 +19,7 @@ namespace TelroRel.Tests
         }
 
         [Fact]
-        public void A2_LoginKeepsTokenAndRebuildsMenu()
+        public void LoginKeepsTokenAndRebuildsMenu()
         {
             using var p = new Phone();
             p.Login("anna", "falsch");
@@ -34,7 +34,7 @@ namespace TelroRel.Tests
         }
 
         [Fact]
-        public void A3_MenuOpensPageWithIdSkipsSeparatorsAndAlertsUnknownPage()
+        public void MenuOpensPageWithIdSkipsSeparatorsAndAlertsUnknownPage()
         {
             using var p = Phone.LoggedIn();
             p.Menu("Kontakt Nr. 3", "=== Anna Neumann ===", "Praxis Süd, Empfang");
@@ -45,7 +45,7 @@ namespace TelroRel.Tests
         }
 
         [Fact]
-        public void A4_LogoutEndsSessionAfterConfirm()
+        public void LogoutEndsSessionAfterConfirm()
         {
             using var p = Phone.LoggedIn();
             p.Do("tap Knopf: Abmelden", "Wirklich abmelden?");
@@ -55,7 +55,7 @@ namespace TelroRel.Tests
         }
 
         [Fact]
-        public void A5_MenuExitEndsApp()
+        public void MenuExitEndsApp()
         {
             using var p = new Phone();
             p.WaitFor("Knopf: Anmelden");
@@ -65,7 +65,7 @@ namespace TelroRel.Tests
         }
 
         [Fact]
-        public void A6_PageFromWebserviceValuesWithPlaceholders()
+        public void PageFromWebserviceValuesWithPlaceholders()
         {
             using var p = Phone.LoggedIn();
             p.Menu("Kontakt Nr. 3", "=== Anna Neumann ===", "Text: E-Mail: empfang@telrorel.example");
@@ -73,7 +73,7 @@ namespace TelroRel.Tests
         }
 
         [Fact]
-        public void A16_ConfigSavesStartPageAndCacheIsCleared()
+        public void ConfigSavesStartPageAndCacheIsCleared()
         {
             using var p = Phone.LoggedIn();
             p.Menu("Konfiguration", "Auswahl (Startseite): -");
@@ -87,7 +87,7 @@ namespace TelroRel.Tests
         }
 
         [Fact]
-        public void A21_ActionsPageInPlacePdfWebPageAndRefreshStart()
+        public void ActionsPageInPlacePdfWebPageAndRefreshStart()
         {
             using var p = Phone.LoggedIn();
             Phone.Change("layout.json", "Kein Standort bekannt.", "Kein Standort (neu).")(p.ServerData);
@@ -104,7 +104,7 @@ namespace TelroRel.Tests
         }
 
         [Fact]
-        public void A24_ErrorIsReportedToServiceAndAlerted()
+        public void ErrorIsReportedToServiceAndAlerted()
         {
             using var p = Phone.LoggedIn(serverData: Phone.Change("layout.json", "{\"type\":\"html\",\"caption\":\"<h3>", "{\"type\":\"fieldrating\"},{\"type\":\"html\",\"caption\":\"<h3>"));
             p.Send("tap Symbolleiste: Hilfe");

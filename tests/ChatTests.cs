@@ -6,7 +6,7 @@ namespace TelroRel.Tests
     public class ChatTests
     {
         [Fact]
-        public void A11_ChatActionsInvitationLinksAndSending()
+        public void ChatActionsInvitationLinksAndSending()
         {
             using var p = Phone.LoggedIn();
             p.Menu("Chat", "Knopf: Einladung annehmen", "Das Foto für dich");

@@ -6,7 +6,7 @@ namespace TelroRel.Tests
     public class DeviceTests
     {
         [Fact]
-        public void D1_LaunchRequestsPermissionsAndLoadsApp()
+        public void LaunchRequestsPermissionsAndLoadsApp()
         {
             using var p = new Phone();
             p.WaitFor("=== Anmeldung ===");
@@ -16,7 +16,7 @@ namespace TelroRel.Tests
         }
 
         [Fact]
-        public void D2_DialButtonsDialTheRowsNumbers()
+        public void DialButtonsDialTheRowsNumbers()
         {
             using var p = Phone.LoggedIn();
             p.Menu("Kontakte", "Lena Vogel");
@@ -28,7 +28,7 @@ namespace TelroRel.Tests
         }
 
         [Fact]
-        public void D3_AlertActionShowsNotification()
+        public void AlertActionShowsNotification()
         {
             using var p = Phone.LoggedIn();
             p.Menu("Info {", "Knopf: Hinweis");
@@ -37,7 +37,7 @@ namespace TelroRel.Tests
         }
 
         [Fact]
-        public void D4_PushTokenIsStoredAndSentWithMenu()
+        public void PushTokenIsStoredAndSentWithMenu()
         {
             using var p = new Phone();
             p.WaitFor("Knopf: Anmelden");
@@ -49,7 +49,7 @@ namespace TelroRel.Tests
         }
 
         [Fact]
-        public void D5_PushMessageSetsBadgeNotifiesAndRefreshesList()
+        public void PushMessageSetsBadgeNotifiesAndRefreshesList()
         {
             using var p = Phone.LoggedIn();
             p.Menu("News", "Kontaktdaten");
@@ -61,7 +61,7 @@ namespace TelroRel.Tests
         }
 
         [Fact]
-        public void D6_DownloadsGoToExternalStorage()
+        public void DownloadsGoToExternalStorage()
         {
             using var p = Phone.LoggedIn();
             p.Menu("Info {", "Download-Verzeichnis: " + p.PhoneData + "/sdcard/Download/Dateien (existiert)");
@@ -69,7 +69,7 @@ namespace TelroRel.Tests
         }
 
         [Fact]
-        public void D8_WithoutFilesystemPermissionGalleryShowsHint()
+        public void WithoutFilesystemPermissionGalleryShowsHint()
         {
             using var p = Phone.LoggedIn(phoneArgs: "--permissions nein");
             p.WaitForOutput("*** Berechtigung verweigert: android.permission.WRITE_EXTERNAL_STORAGE");
@@ -78,14 +78,14 @@ namespace TelroRel.Tests
         }
 
         [Fact]
-        public void D9_StatusShowsAppVersion()
+        public void StatusShowsAppVersion()
         {
             using var p = Phone.LoggedIn();
             p.Menu("Info {", "Text: Status: online 3.1/31");
         }
 
         [Fact]
-        public void D10_RenderersTintIconsSizeEditorsAndDrawMarkers()
+        public void RenderersTintIconsSizeEditorsAndDrawMarkers()
         {
             using var p = Phone.LoggedIn();
             var s = p.Menu("Kontakte", "Lena Vogel");
@@ -99,7 +99,7 @@ namespace TelroRel.Tests
         }
 
         [Fact]
-        public void D11_ExitFromToolbarFinishesActivity()
+        public void ExitFromToolbarFinishesActivity()
         {
             using var p = Phone.LoggedIn();
             p.Send("tap Symbolleiste: Beenden");
@@ -107,14 +107,14 @@ namespace TelroRel.Tests
         }
 
         [Fact]
-        public void A22_StartPageShowsLabelForUnknownPosition()
+        public void StartPageShowsLabelForUnknownPosition()
         {
             using var p = Phone.LoggedIn();
             Assert.DoesNotContain("Ihr Standort ist bekannt.", p.WaitFor("Text: Kein Standort bekannt."));
         }
 
         [Fact]
-        public void A22_LoggedInStartSendsPositionAndMapShowsIt()
+        public void LoggedInStartSendsPositionAndMapShowsIt()
         {
             // anna logged in at an earlier start: the phone keeps the token the server knows.
             using var p = new Phone("--position 51.34,12.37", dir =>

@@ -7,7 +7,7 @@ namespace TelroRel.Tests
     public class FormTests
     {
         [Fact]
-        public void A8_FormPostsEveryFieldTypeAndFollowsSelection()
+        public void FormPostsEveryFieldTypeAndFollowsSelection()
         {
             using var p = Phone.LoggedIn();
             p.Do("tap Formular", "Clara Wolf]");
@@ -30,7 +30,7 @@ namespace TelroRel.Tests
         }
 
         [Fact]
-        public void A9_SavedProfileWithNewPasswordKeepsNewToken()
+        public void SavedProfileWithNewPasswordKeepsNewToken()
         {
             using var p = Phone.LoggedIn();
             p.Do("tap Profil", "Datum: 17.05.1990", "Knopf: Speichern");
@@ -44,7 +44,7 @@ namespace TelroRel.Tests
         }
 
         [Fact]
-        public void A10_CameraPictureAndPresetPictureArePosted()
+        public void CameraPictureAndPresetPictureArePosted()
         {
             using var p = Phone.LoggedIn(serverData: Phone.Change("users.json", "\"foto\":\"profil1.png\"", "\"foto\":\"bild1.jpg\""));
             var bilder = Path.Combine(p.ServerData, "bilder");
@@ -61,7 +61,7 @@ namespace TelroRel.Tests
         }
 
         [Fact]
-        public void A10_PickedPictureIsPostedAndCancelledPickKeepsPageUsable()
+        public void PickedPictureIsPostedAndCancelledPickKeepsPageUsable()
         {
             using var p = Phone.LoggedIn();
             var foto = Path.Combine(p.ServerData, "bilder", "foto3.jpg");
@@ -80,7 +80,7 @@ namespace TelroRel.Tests
         }
 
         [Fact]
-        public void A17_NestedControlsPostTheirOwnFields()
+        public void NestedControlsPostTheirOwnFields()
         {
             using var p = Phone.LoggedIn();
             p.Menu("Bewertung", "Wie zufrieden sind Sie mit der Beratung?", "[15] Knopf: Bewerten");
@@ -90,7 +90,7 @@ namespace TelroRel.Tests
         }
 
         [Fact]
-        public void A18_CountdownReturnsToStartAndWaitingOpensNextPage()
+        public void CountdownReturnsToStartAndWaitingOpensNextPage()
         {
             using var p = Phone.LoggedIn();
             p.Do("tap Verbindung prüfen", "=== Hilfe ===", "zurück möglich");
@@ -102,7 +102,7 @@ namespace TelroRel.Tests
         }
 
         [Fact]
-        public void A19_QrCodeScanFieldAndScanPage()
+        public void QrCodeScanFieldAndScanPage()
         {
             using var p = Phone.LoggedIn();
             p.Menu("Mein Code", "QR-Code: TELROREL-1 (350x350)");
@@ -115,7 +115,7 @@ namespace TelroRel.Tests
         }
 
         [Fact]
-        public void A20_HtmlInlineFromWebserviceAndUrlWithLinks()
+        public void HtmlInlineFromWebserviceAndUrlWithLinks()
         {
             using var p = Phone.LoggedIn();
             p.Do("tap Symbolleiste: Hilfe", "Web: Hilfe Wählen Sie eine Seite im Menü.", "Web: TelroRel Service", "Web: http://127.0.0.1:");

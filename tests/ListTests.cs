@@ -5,7 +5,7 @@ namespace TelroRel.Tests
     public class ListTests
     {
         [Fact]
-        public void A7_ListRowsSwipeSearchReloadAndRowAction()
+        public void ListRowsSwipeSearchReloadAndRowAction()
         {
             using var p = Phone.LoggedIn();
             var s = p.Menu("Kontakte", "Lena Vogel");
@@ -19,7 +19,7 @@ namespace TelroRel.Tests
         }
 
         [Fact]
-        public void A12_MapWithFixedPinAndPinsWhoseInfoWindowOpensPage()
+        public void MapWithFixedPinAndPinsWhoseInfoWindowOpensPage()
         {
             using var p = Phone.LoggedIn();
             var s = p.Menu("Karte", "Pin [pingreen] Labor");
@@ -29,7 +29,7 @@ namespace TelroRel.Tests
         }
 
         [Fact]
-        public void A13_CarouselOfAlbumsOpensPicturePages()
+        public void CarouselOfAlbumsOpensPicturePages()
         {
             using var p = Phone.LoggedIn();
             p.Menu("Galerie", "Karussell:", "Sommerfest · 3 Bilder");
@@ -38,7 +38,7 @@ namespace TelroRel.Tests
         }
 
         [Fact]
-        public void A14_TabAndAutotabPages()
+        public void TabAndAutotabPages()
         {
             using var p = Phone.LoggedIn(serverData: Phone.Change("layout.json", "\"refreshaufgaben\"}]", "\"refreshaufgaben\"},{\"caption\":\"Archiv\",\"action\":\"archiv\"}]"));
             Assert.DoesNotContain("Reiter: Archiv", p.Menu("Übersicht", "Reiter: News (2) [gewählt]", "Wartung am Samstag"));
@@ -49,7 +49,7 @@ namespace TelroRel.Tests
         }
 
         [Fact]
-        public void A15_BadgesInMenuStartEntryAndAppIcon()
+        public void BadgesInMenuStartEntryAndAppIcon()
         {
             using var p = Phone.LoggedIn();
             Assert.Contains("News · [2]", p.Do("menu", "Chat · [4]", "Aufgaben · [2]"));
