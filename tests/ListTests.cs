@@ -55,12 +55,15 @@ namespace TelroRel.Tests
             Assert.Contains("News · [2]", p.Do("menu", "Chat · [4]", "Aufgaben · [2]"));
             p.Do("tap Aufgaben", "Rezept abholen");
             p.WaitForOutput("App-Symbol: Zähler 2");
-            p.Do("menu", "Start · [2]");
-            p.Do("tap Info {", "Knopf: Badge 3");
+            p.Menu("Info {", "Knopf: Badge 3");
             p.Send("tap Badge 3");
             p.WaitForOutput("App-Symbol: Zähler 3");
             p.Send("tap Badge löschen");
             p.WaitForOutput("App-Symbol: Zähler 0");
+            // Kontakte (badgesum) sets the start entry; unlike a refresh... page it asks for no menu
+            // badges, whose reply would reset that entry.
+            p.Menu("Kontakte {", "Dr. Eva Berger");
+            p.Do("menu", "Start · [3]");
         }
 
         [Fact]
